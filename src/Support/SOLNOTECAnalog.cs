@@ -301,4 +301,6 @@ namespace SOLNOTEC.Support
             }
         }
     }
+
+    public delegate void SOLNOTECAnalogChanged(ushort value);
 }

@@ -69,4 +69,12 @@ namespace SOLNOTEC.Support
                    : $"Change={change}:{oldRelativePath} -> {relativePath}";
         }
     }
+
+    public enum SOLNOTECFileChange
+    {
+        Created,
+        Changed,
+        Deleted,
+        Renamed
+    }
 }
