@@ -3,6 +3,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -286,6 +287,39 @@ namespace SOLNOTEC.Tests
             analog.Lower(true);
             analog.Lower(false);
             Assert.Equal(new ushort[] { 3, 3, 2 }, heard);
+        }
+
+        [Fact]
+        public void HeldRaiseAndRampReportEachStepUntilTheyStop()
+        {
+            SOLNOTECAnalog analog = new SOLNOTECAnalog() { Max = 5, startTimer = 10, incrementTimer = 10 };
+            List<ushort> heard = new List<ushort>();
+            analog.onAnalog += v => { lock (heard) heard.Add(v); };
+            analog.Raise(true);
+            Assert.True(Wait.For(() => analog.uShortValue == 5 && heard.Count > 0 && heard[heard.Count - 1] == 5));
+            Thread.Sleep(100);
+            analog.Raise(false);
+            // A repeat held at Max keeps reporting Max until the Raise ends.
+            Assert.Equal(new ushort[] { 1, 2, 3, 4, 5 }, heard.Distinct());
+            Assert.Equal(heard.OrderBy(v => v), heard);
+
+            analog.Max = 1000;
+            analog.updateAnalog(500);
+            heard.Clear();
+            analog.Lower(true);
+            Assert.True(Wait.For(() => heard.Count > 3));
+            analog.Lower(false);
+            ushort stopped = analog.uShortValue;
+            Thread.Sleep(100);
+            Assert.Equal(stopped, analog.uShortValue);
+            Assert.Equal(stopped, heard[heard.Count - 1]);
+
+            heard.Clear();
+            analog.Ramp(30);
+            Assert.True(Wait.For(() => heard.Count > 0 && heard[heard.Count - 1] == 30));
+            Assert.True(heard.Count > 3);
+            Assert.Equal(heard.OrderByDescending(v => v), heard);
+            analog.Dispose();
         }
     }
 }

@@ -150,6 +150,7 @@ namespace SOLNOTEC.Support
                             if (v == target)
                                 stopRequest();
                         }
+                        invokeEvents();
                     };
                     requestTimer.Start();
                     return;
@@ -214,6 +215,7 @@ namespace SOLNOTEC.Support
                             if (version == requestIndex)
                                 hold(raise, version);
                         }
+                        invokeEvents();
                     };
                     requestTimer.Start();
                 }
@@ -249,6 +251,7 @@ namespace SOLNOTEC.Support
                     if (version == requestIndex)
                         step(raise);
                 }
+                invokeEvents();
             };
             requestTimer.Start();
         }
