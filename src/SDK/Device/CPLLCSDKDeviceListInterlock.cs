@@ -51,8 +51,7 @@ namespace SOLNOTEC.SDK.Device
 		/// </summary>
 		public void setMode(string mode)
 		{
-			// The logged text has no closing quote or parenthesis after the mode value.
-			onConsole?.Invoke("<SOLNOTEC-SDK> " + acx().Name + "::setMode(\"" + mode);
+			onConsole?.Invoke("<SOLNOTEC-SDK> " + acx().Name + "::setMode(\"" + mode + "\")");
 
 			(_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
 		}

@@ -176,6 +176,7 @@ namespace SOLNOTEC.SDK.Host
                 // kept.
                 if (null == debugger().displayMessage) debugger().displayMessage = onConsolePrint;
             }
+            else debugger().Stop();
 
             onConsole?.Invoke($"isTesting:{isTesting}:hasTx:{null != nd}");
             // Console output of the nd component follows testing mode and is cut off entirely when
@@ -260,7 +261,7 @@ namespace SOLNOTEC.SDK.Host
 
 // fill in the definition items and establish the config controller
 
-        protected void establishConfiguration(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
+        protected override void establishConfiguration(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
         {
             onConsole?.Invoke($"establishConfiguration");
 

@@ -34,11 +34,11 @@ namespace SOLNOTEC.SDK.Sun
         {
             return $"Event{index}Off";
         }
-        public const string ceSunrise = "ceSunrise";
-        public const string ceSunset = "ceSunset";
+        public const string ceSunrise = "SOLNOTEC_SDK_Sun_EventSunrise";
+        public const string ceSunset = "SOLNOTEC_SDK_Sun_EventSunset";
         public const string ceDawn = "ceDawn";
-        public const string ceDusk = "ceDusk";
-        public const string ceNoon = "ceNoon";
+        public const string ceDusk = "SOLNOTEC_SDK_Sun_EventLowest";
+        public const string ceNoon = "SOLNOTEC_SDK_Sun_EventHighest";
         public System.Action<string, Exception> onException;
         public System.Action<SunMoment> onTrigger;
         public System.Action onUpdated;
@@ -286,7 +286,7 @@ namespace SOLNOTEC.SDK.Sun
             // date.
             scheduler.scheduleEvent(refreshEventName, from.Date.AddDays(1).AddMinutes(1));
         }
-        private const string ceRise = "ceRise";
+        private const string ceRise = "SOLNOTEC_SDK_Sun_EventDay";
         private const string ceNoSunriseName = "No Sunrise Today";
         private const string ceSunriseName = "Sunrise";
         private const string ceNoonName = "Noon";
@@ -296,7 +296,7 @@ namespace SOLNOTEC.SDK.Sun
         {
             onConsole?.Invoke($"calculate({date})");
             var result = new List<SunMoment>();
-            // Dawn uses ceRise, not the public ceDawn constant, so it is never reported as ceDawn.
+            // Dawn reports ceRise, the day's light beginning, not the public ceDawn constant.
             add(result, ceRise, ceNoSunriseName, SOLNOTEC.Support.SOLNOTECSun.rise(date, latitude, longitude, -twilight), 0);
             add(result, ceSunrise, ceSunriseName, SOLNOTEC.Support.SOLNOTECSun.sunrise(date, latitude, longitude), sunriseOffset);
             add(result, ceNoon, ceNoonName, SOLNOTEC.Support.SOLNOTECSun.noon(date, latitude, longitude), 0);
