@@ -24,6 +24,7 @@ class Program
                 if (!busy) print(id, value);
         };
         driver.EventRaised += id => Console.WriteLine($"{DateTime.Now:HH:mm:ss} event {id}");
+        driver.DefinitionChanged += () => Console.WriteLine("Definition changed");
 
         Console.WriteLine("Setup items:");
         foreach (var item in driver.ConfigurationController.Args.Definition.Items)

@@ -179,7 +179,7 @@ namespace SOLNOTEC.Tests
         {
             // At the equator, where it is now ten in the morning, the sun climbs from the east; a
             // window whose From bearing the sun reaches in a few seconds opens then.
-            double longitude = 15 * (10 - DateTime.UtcNow.TimeOfDay.TotalHours);
+            double longitude = (15 * (10 - DateTime.UtcNow.TimeOfDay.TotalHours) + 540) % 360 - 180;
             SOLNOTECSun.position(DateTime.UtcNow.AddSeconds(3), 0, longitude, out double from, out _);
             using (Extension driver = load())
             {

@@ -17,7 +17,6 @@ namespace SOLNOTEC.SDK.Extension
     {
         public Action<string>   onConsole; // console output, set by the driver
         public bool             isTesting; // console output on
-        public bool             isLicensed; // events fire only while licensed
         public bool             isEnabled     = true; // enabled unless set otherwise
         public bool             isInitialized; // set by the driver once its first state is shown
         protected bool          initializing  = true; // until onEnd
@@ -40,6 +39,8 @@ namespace SOLNOTEC.SDK.Extension
 // getters and setters
 
         public DriverEntity Entity { get; protected set; }
+
+        public bool isLicensed { get; protected set; } // events fire only while licensed
 
         public CPLLCSDKExtensionBase Base { get; protected set; }
 
