@@ -51,8 +51,6 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
         public DriverEntityValue(string text) { Text = text; }
 
         public string Text { get; }
-
-        public override string ToString() { return Text; }
     }
 }
 

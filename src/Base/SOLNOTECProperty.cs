@@ -34,7 +34,8 @@ namespace SOLNOTEC.Base
     }
 
     /// <summary>
-    /// An event the extension raises to the host.
+    /// An event the extension raises to the host; its label is for the host's definition, which
+    /// this stand-in host does not show.
     /// </summary>
     public class SOLNOTECEvent
     {
@@ -46,12 +47,9 @@ namespace SOLNOTEC.Base
             this.extension = extension;
             this.enabled = enabled;
             Id = id;
-            Label = label;
         }
 
         public string Id { get; }
-
-        public string Label { get; }
 
         public void Trigger()
         {
