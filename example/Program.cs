@@ -2,7 +2,8 @@
 // setup items, applies the KEY=VALUE pairs of the command line as one configuration, and then
 // reads standard input: a line of KEY=VALUE pairs applies them, a line naming an action runs it,
 // `quit` or the end of input disposes the driver. It prints the errors that come back, every
-// property the driver publishes (id = value) and each event it raises with the time.
+// property the driver publishes (id = value) and each event it raises with the time; at each
+// definition change it prints the events the driver defines (id: label).
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
 using SOLNOTEC.SDK.Sun;
@@ -24,7 +25,11 @@ class Program
                 if (!busy) print(id, value);
         };
         driver.EventRaised += id => Console.WriteLine($"{DateTime.Now:HH:mm:ss} event {id}");
-        driver.DefinitionChanged += () => Console.WriteLine("Definition changed");
+        driver.DefinitionChanged += () =>
+        {
+            Console.WriteLine("Definition changed, events:");
+            foreach (var e in driver.Events.Values) Console.WriteLine($"  {e.Id}: {e.Label}");
+        };
 
         Console.WriteLine("Setup items:");
         foreach (var item in driver.ConfigurationController.Args.Definition.Items)

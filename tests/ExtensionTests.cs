@@ -126,7 +126,7 @@ namespace SOLNOTEC.Tests
                 Assert.DoesNotContain("High", log);
                 Assert.DoesNotContain("Flat", log);
                 Assert.DoesNotContain("Far", log);
-                Assert.True(driver.Events.ContainsKey(SunSchedule.eventAbove(1)));
+                Assert.Equal("Low Sun Reaches", driver.Events[SunSchedule.eventAbove(1)].Label);
                 Assert.False(driver.Events.ContainsKey(SunSchedule.eventAbove(2)));
                 Assert.True(driver.Events.ContainsKey(SunSchedule.eventOn(1)));
                 Assert.False(driver.Events.ContainsKey(SunSchedule.eventOn(2)));

@@ -34,8 +34,7 @@ namespace SOLNOTEC.Base
     }
 
     /// <summary>
-    /// An event the extension raises to the host; its label is for the host's definition, which
-    /// this stand-in host does not show.
+    /// An event the extension raises to the host; its label is the name the host shows for it.
     /// </summary>
     public class SOLNOTECEvent
     {
@@ -47,9 +46,12 @@ namespace SOLNOTEC.Base
             this.extension = extension;
             this.enabled = enabled;
             Id = id;
+            Label = label;
         }
 
         public string Id { get; }
+
+        public string Label { get; }
 
         public void Trigger()
         {
