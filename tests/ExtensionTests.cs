@@ -238,6 +238,7 @@ namespace SOLNOTEC.Tests
                 schedule.Link();
                 Assert.Equal(9, schedule.Today.Count);
                 Assert.All(schedule.Today, m => Assert.True(driver.Events.ContainsKey(m.Event), m.Event));
+                Assert.Contains(schedule.Today, m => m.Event == SunSchedule.ceDawn);
                 Assert.Equal(new[] { "SOLNOTEC_SDK_Sun_EventDay", "SOLNOTEC_SDK_Sun_EventSunrise", "SOLNOTEC_SDK_Sun_EventHighest", "SOLNOTEC_SDK_Sun_EventSunset", "SOLNOTEC_SDK_Sun_EventLowest" },
                     schedule.Today.Where(m => m.Event.StartsWith("SOLNOTEC_SDK_Sun_Event")).Select(m => m.Event));
             }

@@ -42,6 +42,10 @@ namespace SOLNOTEC.Tests
             Assert.InRange(elevation, 61.5, 62.5);
             SOLNOTECSun.position(midsummer, 51.5074, -0.1278, out azimuth, out elevation);
             Assert.True(elevation < 0);
+            // Nine in the morning in Sydney is late in the UTC day; the sun stands in the east.
+            SOLNOTECSun.position(new DateTime(2026, 12, 14, 22, 0, 0, DateTimeKind.Utc), -33.87, 151.21, out azimuth, out elevation);
+            Assert.InRange(azimuth, 45, 135);
+            Assert.True(elevation > 0);
         }
 
         [Fact]

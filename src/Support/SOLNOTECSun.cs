@@ -117,9 +117,9 @@ namespace SOLNOTEC.Support
 
             // 3. Hour angle (deg) - negative before solar noon, positive after
             double hourAngle = ((tod_min + eqTime_min + 4.0 * longitude) / 4.0) - 180.0;
-            // Only the low end is wrapped; a hour angle above 180 stays as is, since the cosine
-            // and the sign test below tolerate it.
+            // Wrapped into -180..180, so the sign test below tells morning from afternoon.
             if (hourAngle < -180.0) hourAngle += 360.0;
+            else if (hourAngle > 180.0) hourAngle -= 360.0;
 
             // 4. Elevation: sin(elev) = sin(lat)·sin(decl) + cos(lat)·cos(decl)·cos(HA)
             double elevation_deg = (Sin(latitude) * Sin(declination_deg))
