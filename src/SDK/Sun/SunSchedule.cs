@@ -36,7 +36,7 @@ namespace SOLNOTEC.SDK.Sun
         }
         public const string ceSunrise = "SOLNOTEC_SDK_Sun_EventSunrise";
         public const string ceSunset = "SOLNOTEC_SDK_Sun_EventSunset";
-        public const string ceDawn = "SOLNOTEC_SDK_Sun_EventDay";
+        public const string ceDawn = ceRise;
         public const string ceDusk = "SOLNOTEC_SDK_Sun_EventLowest";
         public const string ceNoon = "SOLNOTEC_SDK_Sun_EventHighest";
         public System.Action<string, Exception> onException;
@@ -286,7 +286,7 @@ namespace SOLNOTEC.SDK.Sun
             // date.
             scheduler.scheduleEvent(refreshEventName, from.Date.AddDays(1).AddMinutes(1));
         }
-        private const string ceRise = "ceRise";
+        private const string ceRise = "SOLNOTEC_SDK_Sun_EventDay";
         private const string ceNoSunriseName = "No Sunrise Today";
         private const string ceSunriseName = "Sunrise";
         private const string ceNoonName = "Noon";
@@ -296,8 +296,8 @@ namespace SOLNOTEC.SDK.Sun
         {
             onConsole?.Invoke($"calculate({date})");
             var result = new List<SunMoment>();
-            // Dawn reports the public ceDawn constant, the day's light beginning.
-            add(result, ceDawn, ceNoSunriseName, SOLNOTEC.Support.SOLNOTECSun.rise(date, latitude, longitude, -twilight), 0);
+            // Dawn reports ceRise, the day's light beginning, which the public ceDawn names too.
+            add(result, ceRise, ceNoSunriseName, SOLNOTEC.Support.SOLNOTECSun.rise(date, latitude, longitude, -twilight), 0);
             add(result, ceSunrise, ceSunriseName, SOLNOTEC.Support.SOLNOTECSun.sunrise(date, latitude, longitude), sunriseOffset);
             add(result, ceNoon, ceNoonName, SOLNOTEC.Support.SOLNOTECSun.noon(date, latitude, longitude), 0);
             add(result, ceSunset, ceSunsetName, SOLNOTEC.Support.SOLNOTECSun.sunset(date, latitude, longitude), sunsetOffset);
