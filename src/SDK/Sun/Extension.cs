@@ -14,7 +14,7 @@ using System.Linq;
 
 namespace SOLNOTEC.SDK.Sun
 {
-// extension to Crestron SDK for the sun used to trigger logic based on localto sunrise-sunset events
+// extension to Crestron SDK for the sun used to trigger logic based on local sunrise-sunset events
 
     public class Extension : CPLLCSDKExtension
     {
@@ -22,10 +22,10 @@ namespace SOLNOTEC.SDK.Sun
         /// Created in the constructor, so it is never null after construction unless the
         /// constructor throws.
         /// </summary>
-        private SunSchedule                         tx; // the sun schedule
+        private SunSchedule                         schedule; // the sun schedule
         private CPLLCSDKExtensionUIScreen           ui; // the user interface screen
-        private CPLLCSDKExtensionUIEnableDisable    bm; // the enable disable control
-        private CPLLCSDKExtensionUITextList         tl; // the day log text list
+        private CPLLCSDKExtensionUIEnableDisable    enableDisable; // the enable disable control
+        private CPLLCSDKExtensionUITextList         dayLog; // the day log text list
         /// <summary>
         /// Holds the key of the last applied location and events, so the schedule is only relinked
         /// when something changed.
@@ -41,27 +41,27 @@ namespace SOLNOTEC.SDK.Sun
             {
                 onConsole?.Invoke($"Extension:Sun:isTesting:{isTesting}");
 
-                tx        = new SunSchedule();
+                schedule = new SunSchedule();
                 // Schedule console output is wired only in testing mode and is later switched by
                 // debuggingChanged.
-                tx.onConsole   = isTesting ? toConsole : null;
-                tx.onException = onException;
-                tx.onUpdated   = onUpdated;
-                tx.onTrigger   = onTrigger;
+                schedule.onConsole   = isTesting ? toConsole : null;
+                schedule.onException = onException;
+                schedule.onUpdated   = onUpdated;
+                schedule.onTrigger   = onTrigger;
 
-                bm = new CPLLCSDKExtensionUIEnableDisable(this, "SOLNOTEC_SDK_EnableDisable", 0);
+                enableDisable = new CPLLCSDKExtensionUIEnableDisable(this, "SOLNOTEC_SDK_EnableDisable", 0);
                 ui = new CPLLCSDKExtensionUIScreen(this, Device, Settings, 10);
-                tl = new CPLLCSDKExtensionUITextList(this, "SOLNOTEC_SDK_DayLog", 100, 40, true, false);
+                dayLog = new CPLLCSDKExtensionUITextList(this, "SOLNOTEC_SDK_DayLog", 100, 40, true, false);
 
-                bm.onConsole        = toConsole;
-                bm.onException      = onException;
-                bm.onValueChanged   = onValueChanged;
+                enableDisable.onConsole        = toConsole;
+                enableDisable.onException      = onException;
+                enableDisable.onValueChanged   = onValueChanged;
                 ui.onConsole   = toConsole;
                 ui.onException = onException;
-                tl.onConsole        = toConsole;
-                tl.onException      = onException;
+                dayLog.onConsole        = toConsole;
+                dayLog.onException      = onException;
                 // The text list is linked in the current testing mode.
-                tl.Link(isTesting);
+                dayLog.Link(isTesting);
 
                 // The setup definition must be built before the entity properties that rely on it.
                 establishSetup();
@@ -75,22 +75,22 @@ namespace SOLNOTEC.SDK.Sun
 
 // constants
 
-        private static readonly string[] systemParams = new string[] { "Off", "On" };
+        private static readonly string[] elevationChoices = new string[] { "Off", "On" };
         /// <summary>
         /// Each window takes five values: name, from bearing, to bearing, minimum and maximum
         /// elevation.
         /// </summary>
-        private static readonly string[] zoneParams   = new string[] { "Off", "Ref", "Direct", "Indirect", "Diffuse" };
+        private static readonly string[] windowChoices   = new string[] { "Off", "Ref", "Direct", "Indirect", "Diffuse" };
 
 // interface overloads
 
         public override void Dispose()
         {
             onConsole?.Invoke("Dispose");
-            tx?.Dispose();
-            tl?.Dispose();
+            schedule?.Dispose();
+            dayLog?.Dispose();
             ui?.Dispose();
-            bm?.Dispose();
+            enableDisable?.Dispose();
 
             base.Dispose();
         }
@@ -101,7 +101,7 @@ namespace SOLNOTEC.SDK.Sun
         {
             onConsole?.Invoke($"debuggingChanged:Sun:{on}");
 
-            if (tx != null) tx.onConsole = on ? toConsole : null;
+            if (schedule != null) schedule.onConsole = on ? toConsole : null;
         }
 
 // constructor assists
@@ -169,15 +169,15 @@ namespace SOLNOTEC.SDK.Sun
             for (int i = 1; i <= 6; ++i)
             {
                 // Each elevation takes two values: a name and degrees.
-                nd.addParameters($"SOLNOTEC_SDK_Sun_Elevation{i}", $"Elevation {i}", systemParams, "Off", string.Empty, false);
+                nd.addParameters($"SOLNOTEC_SDK_Sun_Elevation{i}", $"Elevation {i}", elevationChoices, "Off", string.Empty, false);
             }
 // windows
             for (int i = 1; i <= 8; ++i)
             {
-                nd.addParameters($"SOLNOTEC_SDK_Sun_Window{i}", $"Window {i}", zoneParams, "Off", string.Empty, false);
+                nd.addParameters($"SOLNOTEC_SDK_Sun_Window{i}", $"Window {i}", windowChoices, "Off", string.Empty, false);
             }
 
-            bm.establishAttributes();
+            enableDisable.establishAttributes();
 
             endExtension(ApplyConfigurationItems);
         }
@@ -191,8 +191,8 @@ namespace SOLNOTEC.SDK.Sun
             establishPropertiesUI();
             establishPropertiesMain();
 // this extension
-            bm.establishProperties();
-            tl.establishProperties();
+            enableDisable.establishProperties();
+            dayLog.establishProperties();
         }
 
         private void establishActions()
@@ -200,14 +200,14 @@ namespace SOLNOTEC.SDK.Sun
             onConsole?.Invoke($"establishActions");
 
 // base class events
-            bm.establishActions();
+            enableDisable.establishActions();
         }
 
-        private void establishOptions()
+        private void establishEvents()
         {
-            onConsole?.Invoke($"establishOptions");
+            onConsole?.Invoke($"establishEvents");
 // base class events
-            bm.establishEvents();
+            enableDisable.establishEvents();
 // this extension
             establishEvent("SOLNOTEC_SDK_Sun_EventDay",   "Occurs on the Day");
             establishEvent("SOLNOTEC_SDK_Sun_EventSunrise", "Occurs on Sunrise");
@@ -217,7 +217,7 @@ namespace SOLNOTEC.SDK.Sun
 
             for (int i = 1; i <= 6; ++i)
             {
-                var e = tx.elevations.Find( x => x.Index == i);
+                var e = schedule.elevations.Find( x => x.Index == i);
                 // An event is removed when its slot is unused, so a cleared elevation or window
                 // leaves no stale event.
                 establishEvent(SunSchedule.eventAbove(i), e == null ? null : e.Name + " Sun Reaches");
@@ -226,21 +226,21 @@ namespace SOLNOTEC.SDK.Sun
 
             for (int i = 1; i <= 8; ++i)
             {
-                var w = tx.windows.Find( x => x.Index == i);
+                var w = schedule.windows.Find( x => x.Index == i);
                 establishEvent(SunSchedule.eventOn( i), w == null ? null : w.Name + " Window Opens");
                 establishEvent(SunSchedule.eventOff(i), w == null ? null : w.Name + " Window Closes");
             }
         }
 
-        private void establishEvent(string id, string ev)
+        private void establishEvent(string id, string label)
         {
-            onConsole?.Invoke($"establishEvent:{id}:{ev}");
+            onConsole?.Invoke($"establishEvent:{id}:{label}");
 
             // Any existing event with this id is always removed first, so reconfiguring never
             // leaves a duplicate and a null label leaves none at all.
             SOLNOTECEvent.Remove(this, id);
-            if (ev == null) return;
-            Events[id] = new SOLNOTECEvent(this, id, ev, true);
+            if (label == null) return;
+            Events[id] = new SOLNOTECEvent(this, id, label, true);
         }
 
 // when the sun rises and sets call into the event
@@ -278,19 +278,19 @@ namespace SOLNOTEC.SDK.Sun
                 {
 // update ui definition data
                     ui.retrieveAttributes();
-                    bm.retrieveAttributes();
+                    enableDisable.retrieveAttributes();
 // update ui configuration
                     establishPropertiesConfiguration();
 // update ui actions
                     establishActions();
 // update ui events
-                    establishOptions();
+                    establishEvents();
 
                     // The definition must be raised after events are rebuilt, so panels see the
                     // current event list.
                     RaiseDefinitionChangedEvent();
 
-                    onValueChanged(bm.State);
+                    onValueChanged(enableDisable.State);
                     onEnd();
                 }
             }
@@ -320,82 +320,82 @@ namespace SOLNOTEC.SDK.Sun
                 return;
             }
 
-            List<SunElevation> el = new List<SunElevation>();
+            List<SunElevation> elevations = new List<SunElevation>();
             for (int i = 1; i <= 6; ++i)
             {
                 string elevation = $"SOLNOTEC_SDK_Sun_Elevation{i}";
-                var zoneParams = nd.getParameters(elevation, 2);
+                var elevationValues = nd.getParameters(elevation, 2);
                 // A slot where both values are empty counts as unused and is skipped with no
                 // error.
-                if (zoneParams[0].Length != 0 || zoneParams[1].Length != 0)
+                if (elevationValues[0].Length != 0 || elevationValues[1].Length != 0)
                 {
                     // Elevation degrees from -18 to 90 are accepted, which reaches down into
                     // astronomical twilight.
-                    if (zoneParams[0].Length == 0 ||
-                        !getNumber(zoneParams[1], -18, 90, out double elv))
+                    if (elevationValues[0].Length == 0 ||
+                        !getNumber(elevationValues[1], -18, 90, out double elv))
                     {
                         logError(elevation, $"Elevation {i}", "Error establishing elevation");
                         // A bad slot is logged and left out, while the other slots still apply.
                         continue;
                     }
-                    el.Add(new SunElevation() { Index = i, Name = zoneParams[0], Degrees = elv });
+                    elevations.Add(new SunElevation() { Index = i, Name = elevationValues[0], Degrees = elv });
                 }
             }
 
-            List<SunWindow> wn = new List<SunWindow>();
+            List<SunWindow> windows = new List<SunWindow>();
             for (int i = 1; i <= 8; ++i)
             {
                 string window = $"SOLNOTEC_SDK_Sun_Window{i}";
-                string[] systemParams = nd.getParameters(window, 5);
-                if (!systemParams.All(p => "" == p))
+                string[] windowValues = nd.getParameters(window, 5);
+                if (!windowValues.All(p => "" == p))
                 {
                     // When left blank, the window elevation range defaults to 0 to 90 degrees; the
                     // range must be strictly increasing.
                     double min = 0, max = 90;
                     // Both bearings must be between 0 and 360; from may be greater than to.
-                    if (systemParams[0].Length == 0 ||
-                        !getNumber(systemParams[1], 0, 360, out double from) ||
-                        !getNumber(systemParams[2], 0, 360, out double to) ||
-                        systemParams[3].Length > 0 && !getNumber(systemParams[3], -18, 90, out min) ||
-                        systemParams[4].Length > 0 && !getNumber(systemParams[4], -18, 90, out max) ||
+                    if (windowValues[0].Length == 0 ||
+                        !getNumber(windowValues[1], 0, 360, out double from) ||
+                        !getNumber(windowValues[2], 0, 360, out double to) ||
+                        windowValues[3].Length > 0 && !getNumber(windowValues[3], -18, 90, out min) ||
+                        windowValues[4].Length > 0 && !getNumber(windowValues[4], -18, 90, out max) ||
                         max <= min)
                     {
                         logError(window, $"Window {i}", "Error establishing window");
                         continue;
                     }
-                    wn.Add(new SunWindow() { Index = i, Name = systemParams[0], From = from, To = to, Minimum = min, Maximum = max });
+                    windows.Add(new SunWindow() { Index = i, Name = windowValues[0], From = from, To = to, Minimum = min, Maximum = max });
                 }
             }
 
-            string tid = nd.getString("SOLNOTEC_SDK_Sun_Twilight");
+            string twilightName = nd.getString("SOLNOTEC_SDK_Sun_Twilight");
             // Twilight depth in degrees below the horizon: Astronomical 18, Nautical 12, anything
             // else 6 (Civil).
-            int twilight = tid == "Astronomical" ? 18 : tid == "Nautical" ? 12 : 6;
+            int twilight = twilightName == "Astronomical" ? 18 : twilightName == "Nautical" ? 12 : 6;
             int sunriseOffset = getNumber("SOLNOTEC_SDK_Sun_SunriseOffset");
             int sunsetOffset  = getNumber("SOLNOTEC_SDK_Sun_SunsetOffset");
 
             // Example key: 51.5:-0.1:6:0:0-1-Noon-45#-1-South-90-270-0-90.
-            string tmp = $"{lat}:{lon}:{twilight}:{sunriseOffset}:{sunsetOffset}" +
-                string.Join(":", el.Select(e => "-" + e.Index + "-" + e.Name + "-" + e.Degrees)) + "#" +
-                string.Join(":", wn.Select(w => "-" + w.Index + "-" + w.Name + "-" + w.From + "-" + w.To + "-" + w.Minimum + "-" + w.Maximum));
+            string key = $"{lat}:{lon}:{twilight}:{sunriseOffset}:{sunsetOffset}" +
+                string.Join(":", elevations.Select(e => "-" + e.Index + "-" + e.Name + "-" + e.Degrees)) + "#" +
+                string.Join(":", windows.Select(w => "-" + w.Index + "-" + w.Name + "-" + w.From + "-" + w.To + "-" + w.Minimum + "-" + w.Maximum));
 
             // The schedule is only relinked when the key differs or the schedule is not linked
             // yet.
-            if (tmp == configuration && tx.isLinked) return;
+            if (key == configuration && schedule.isLinked) return;
 
-            tx.latitude     = lat;
-            tx.longitude    = lon;
-            tx.twilight     = twilight;
-            tx.sunriseOffset= sunriseOffset;
-            tx.sunsetOffset = sunsetOffset;
-            tx.elevations   = el;
-            tx.windows      = wn;
+            schedule.latitude     = lat;
+            schedule.longitude    = lon;
+            schedule.twilight     = twilight;
+            schedule.sunriseOffset= sunriseOffset;
+            schedule.sunsetOffset = sunsetOffset;
+            schedule.elevations   = elevations;
+            schedule.windows      = windows;
 
             // Link runs after every field is set, so the schedule is rebuilt from a complete
             // configuration.
-            tx.Link();
+            schedule.Link();
 
-            configuration = tmp;
+            configuration = key;
         }
 
         private bool getNumber(string st, double min, double max, bool required, out double i)
@@ -441,14 +441,14 @@ namespace SOLNOTEC.SDK.Sun
             onErrorLog(param + " is " + nd.getString(key) + ", " + message);
        }
 
-        private static string today(DateTime date)
+        private static string timeOfDay(DateTime date)
         {
             return date.ToString("HH:mm", CultureInfo.InvariantCulture);
         }
 
         private void onUpdated()
         {
-            onConsole?.Invoke($"onUpdated:Sun:{tx.Today.Count}");
+            onConsole?.Invoke($"onUpdated:Sun:{schedule.Today.Count}");
             try
             {
                 updatePropertiesTimes();
@@ -465,16 +465,16 @@ namespace SOLNOTEC.SDK.Sun
             onConsole?.Invoke($"updateProperties:Sun:hasError:{_hasError}:isEnabled:{isEnabled}");
             // Nothing is shown while in error, disabled or not linked, so "Disabled" stays on the
             // panel.
-            if (_hasError || !isEnabled || !tx.isLinked) return;
+            if (_hasError || !isEnabled || !schedule.isLinked) return;
 
-            SunMoment m = tx.next();
+            SunMoment m = schedule.next();
             // When no event is left, "None" is shown; otherwise name and 24-hour time, for example
             // Sunset:18:42.
-            string time = null == m ? "None" : m.Name + ":" + today(m.Occurs);
+            string time = null == m ? "None" : m.Name + ":" + timeOfDay(m.Occurs);
 
             using (PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                ((SOLNOTECProperty<string>)Properties[Identifiers.Label48]).Value = tx.isDaylight() ? "246" : "Off";
+                ((SOLNOTECProperty<string>)Properties[Identifiers.Label48]).Value = schedule.isDaylight() ? "246" : "Off";
                 ((SOLNOTECProperty<string>)Properties[Identifiers.Text152]).Value = string.Empty;
                 ((SOLNOTECProperty<string>)Properties[Identifiers.Text160]).Value = Settings.uiTitle;
                 ((SOLNOTECProperty<string>)Properties[Identifiers.Text168]).Value = time;
@@ -486,9 +486,9 @@ namespace SOLNOTEC.SDK.Sun
         private void updatePropertiesDayLog()
         {
             onConsole?.Invoke($"updatePropertiesDayLog");
-            tl.setHeader(DateTime.Today.ToString("ddd, MMM d", CultureInfo.InvariantCulture), string.Empty);
+            dayLog.setHeader(DateTime.Today.ToString("ddd, MMM d", CultureInfo.InvariantCulture), string.Empty);
             // Each day log line is built as name and time, for example Sunrise - 06:15.
-            tl.setLines(tx.Today.Select( t => t.Name + " - " + today(t.Occurs)).ToList());
+            dayLog.setLines(schedule.Today.Select( t => t.Name + " - " + timeOfDay(t.Occurs)).ToList());
         }
 
         private void onValueChanged(bool value)
@@ -508,7 +508,7 @@ namespace SOLNOTEC.SDK.Sun
             // When disabling, the times and list are not refreshed, so the "Disabled" labels stay.
             if (!value) return;
             updatePropertiesTimes();
-            tl.initializeUI();
+            dayLog.initializeUI();
         }
 
         private string buildEnable()
@@ -518,7 +518,7 @@ namespace SOLNOTEC.SDK.Sun
             return
                 CPLLCSDKUIX.uiHeader(Settings.hasHome, Settings.hasRoom, false, false, false) +
                 CPLLCSDKUIX.uiPageBegin("Sun", true) +
-                tl.createUI(12) +
+                dayLog.createUI(12) +
                 CPLLCSDKUIX.uiPageEnd() +
                 CPLLCSDKUIX.uiFooter(string.Empty);
         }
@@ -538,7 +538,7 @@ namespace SOLNOTEC.SDK.Sun
         {
             onConsole?.Invoke($"updateUiDefinition");
 
-            onValueChanged(bm.State);
+            onValueChanged(enableDisable.State);
         }
 
         public override void disableUIDefinition(string message = "", bool click = false, bool tile = true)
