@@ -88,17 +88,17 @@ namespace SOLNOTEC.SDK.Host
 
         private void licenseManager(bool o) { ignoreLicensing = o; } // prevent external changes
 
-        private SOLNOTECFileFlag buildFileFlag() { return dFileFlag; }
+        private SOLNOTECFileFlag assemblyFlag() { return dFileFlag; }
 
-        private void buildFileFlag(SOLNOTECFileFlag o) { dFileFlag = o; }
+        private void assemblyFlag(SOLNOTECFileFlag o) { dFileFlag = o; }
 
-        private SOLNOTECFileFlag buildFlag() { return dFlag; }
+        private SOLNOTECFileFlag debugFlag() { return dFlag; }
 
-        private void buildFlag(SOLNOTECFileFlag o) { dFlag = o; }
+        private void debugFlag(SOLNOTECFileFlag o) { dFlag = o; }
 
-        private bool isId() { return dDebug; }
+        private bool isDebug() { return dDebug; }
 
-        private void isId(bool o) { dDebug = o; }
+        private void isDebug(bool o) { dDebug = o; }
 
         private string id() { return dId; }
 
@@ -113,8 +113,8 @@ namespace SOLNOTEC.SDK.Host
             // The license key and both file flags are released before the base dispose, so no flag
             // or license callback arrives on a torn-down object.
             loggerKey()?.Dispose();
-            buildFileFlag()?.Dispose();
-            buildFlag()?.Dispose();
+            assemblyFlag()?.Dispose();
+            debugFlag()?.Dispose();
             debugger()?.Stop();
 
             base.Dispose();
@@ -126,23 +126,23 @@ namespace SOLNOTEC.SDK.Host
         {
             string name = Assembly.GetExecutingAssembly().GetName().Name;
 
-            // The id starts from the current testing state, so a driver already in testing stays
+            // The debug state starts from the current testing state, so a driver already in testing stays
             // in testing whatever the file flags say.
-            isId(isTesting);
+            isDebug(isTesting);
             id(SOLNOTECLicenseFiles.driverVersion(Assembly.GetExecutingAssembly()));
             // If the driver version comes back empty, the plain SOLNOTEC id is used so that
             // console prefixes are never blank.
             if (id() == string.Empty) id($"SOLNOTEC");
 
             onConsole?.Invoke($"establishDebugging:" + name);
-            if (isId()) crestron.CrestronConsole.PrintLine(_module + ":" + id() + ":establishDebugging");
+            if (isDebug()) crestron.CrestronConsole.PrintLine(_module + ":" + id() + ":establishDebugging");
 
             // The first flag is named after the assembly, so debugging can be switched on for this
             // one driver; the second, named debug, switches it on for every driver using it.
-            buildFileFlag(new SOLNOTECFileFlag("release", name));
-            buildFlag(new SOLNOTECFileFlag("release", "debug"));
+            assemblyFlag(new SOLNOTECFileFlag("release", name));
+            debugFlag(new SOLNOTECFileFlag("release", "debug"));
 
-            foreach (SOLNOTECFileFlag o in new SOLNOTECFileFlag[] { buildFileFlag(), buildFlag() })
+            foreach (SOLNOTECFileFlag o in new SOLNOTECFileFlag[] { assemblyFlag(), debugFlag() })
             {
                 // Handlers are attached before Start so that a flag already set when it starts
                 // still reaches onSettingsChanged.
@@ -160,7 +160,7 @@ namespace SOLNOTEC.SDK.Host
 
             // Testing is on if the original testing state or either file flag is set; each flag
             // missing counts as not set.
-            bool isTesting = isId() || (buildFileFlag()?.isSet ?? false) || (buildFlag()?.isSet ?? false);
+            bool isTesting = isDebug() || (assemblyFlag()?.isSet ?? false) || (debugFlag()?.isSet ?? false);
             // Nothing happens unless the mode actually changes, so repeated flag events never
             // restart the logger or spam the console.
             if (isTesting == this.isTesting) return;
