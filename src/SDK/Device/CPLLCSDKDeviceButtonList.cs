@@ -34,16 +34,16 @@ namespace SOLNOTEC.SDK.Device
 		/// <summary>
 		/// The device.
 		/// </summary>
-		protected SOLNOTECListButtonsDevice acx() { return device; }
+		protected SOLNOTECListButtonsDevice ownedDevice() { return device; }
 
 		/// <summary>
 		/// The owner's extension.
 		/// </summary>
-		protected CPLLCSDKExtensionBase ccm() { return owner.Base; }
+		protected CPLLCSDKExtensionBase ownerBase() { return owner.Base; }
 
 		/// <summary>
 		/// The owner's settings.
 		/// </summary>
-		protected CPLLCSDKDeviceSettings ccn() { return owner.Settings; }
+		protected CPLLCSDKDeviceSettings ownerSettings() { return owner.Settings; }
 	}
 }

@@ -29,11 +29,11 @@ namespace SOLNOTEC.SDK.Device
 		/// <returns>list interlock class ($SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIListInterlock$) instance</returns>
 		protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
 		{
-			onConsole?.Invoke(string.Format("<SOLNOTEC-SDK> {0} CPLLCSDKDeviceListInterlock::newList(\"{1}\", {2})", acx().Name, item, number));
+			onConsole?.Invoke(string.Format("<SOLNOTEC-SDK> {0} CPLLCSDKDeviceListInterlock::newList(\"{1}\", {2})", ownedDevice().Name, item, number));
 
 			// The override makes the base class build an interlock list instead of a plain button
 			// list, which keeps at most one button active at a time.
-			return new CPLLCSDKExtensionUIListInterlock(ccm(), ccn().coverType, 100, item, number);
+			return new CPLLCSDKExtensionUIListInterlock(ownerBase(), ownerSettings().coverType, 100, item, number);
 		}
 
 		/// <summary>
@@ -51,7 +51,7 @@ namespace SOLNOTEC.SDK.Device
 		/// </summary>
 		public void setMode(string mode)
 		{
-			onConsole?.Invoke("<SOLNOTEC-SDK> " + acx().Name + "::setMode(\"" + mode + "\")");
+			onConsole?.Invoke("<SOLNOTEC-SDK> " + ownedDevice().Name + "::setMode(\"" + mode + "\")");
 
 			(_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
 		}
