@@ -122,23 +122,22 @@ namespace SOLNOTEC.Support
             else if (hourAngle > 180.0) hourAngle -= 360.0;
 
             // 4. Elevation: sin(elev) = sin(lat)·sin(decl) + cos(lat)·cos(decl)·cos(HA)
-            double elevation_deg = (Sin(latitude) * Sin(declination_deg))
+            double zenith_deg = (Sin(latitude) * Sin(declination_deg))
                                        + (Cos(latitude) * Cos(declination_deg) * Cos(hourAngle));
             // Clamped because rounding can push the dot product just past ±1, and Acos would then
             // return NaN.
-            elevation_deg = Math.Max(-1.0, Math.Min(1.0, elevation_deg));
-            // This Acos yields the zenith angle, not the elevation, despite the variable name; the
-            // line below turns it into elevation.
-            elevation_deg = Acos(elevation_deg);
-            var zenith_deg = 90.0 - elevation_deg;
+            zenith_deg = Math.Max(-1.0, Math.Min(1.0, zenith_deg));
+            // This Acos yields the zenith angle; the line below turns it into elevation.
+            zenith_deg = Acos(zenith_deg);
+            var elevation_deg = 90.0 - zenith_deg;
 
             // 5. Azimuth: 0=N, clockwise
-            double cosLatCosElev = Cos(latitude) * Sin(elevation_deg);
+            double cosLatCosElev = Cos(latitude) * Sin(zenith_deg);
             // Near the zenith or at a pole the divisor approaches zero, so a fixed azimuth is used
             // instead of dividing.
             if (Math.Abs(cosLatCosElev) > 0.001)
             {
-                double cosAz = (Sin(latitude) * Cos(elevation_deg) - Sin(declination_deg)) / cosLatCosElev;
+                double cosAz = (Sin(latitude) * Cos(zenith_deg) - Sin(declination_deg)) / cosLatCosElev;
                 cosAz = Acos(Math.Max(-1.0, Math.Min(1.0, cosAz)));
                 azimuth = (hourAngle > 0)
                     ? Mod(cosAz + 180.0, 360.0)
@@ -150,7 +149,7 @@ namespace SOLNOTEC.Support
             }
 
             // 6. Atmospheric refraction correction (degrees)
-            elevation = (zenith_deg) + Refract(zenith_deg);
+            elevation = (elevation_deg) + Refract(elevation_deg);
             return;
         }
 
@@ -215,8 +214,7 @@ namespace SOLNOTEC.Support
                     return double.NaN;
                 double a = Acos(cosArg);
                 // Hour angle a in degrees becomes 4a minutes; rise is before transit, set after.
-                double tmp = 720.0 - (4.0 * (longitude + (sunrise ? a : -a))) - time_eqtime;
-                offset = tmp;
+                offset = 720.0 - (4.0 * (longitude + (sunrise ? a : -a))) - time_eqtime;
             }
             return offset;
         }
