@@ -181,7 +181,7 @@ namespace SOLNOTEC.SDK.Sun
             // -0.833 degrees is the usual apparent-sunrise altitude, allowing for refraction and
             // the sun's radius, so this agrees with sunrise and sunset rather than with the
             // geometric horizon.
-            return elevation > -0.833;
+            return elevation > SOLNOTEC.Support.SOLNOTECSun.Horizon;
         }
         /// <summary>
         /// Returns null when every moment today has passed, including after the last event of the
@@ -304,9 +304,9 @@ namespace SOLNOTEC.SDK.Sun
             add(result, ceDusk, ceNoSunsetName, SOLNOTEC.Support.SOLNOTECSun.set(date, latitude, longitude, -twilight), 0);
             for (int i = 0; i < elevations.Count; i++)
             {
-                SunElevation evt = elevations[i];
-                add(result, eventAbove(evt.Index), evt.Name + " On", SOLNOTEC.Support.SOLNOTECSun.riseSeen(date, latitude, longitude, evt.Degrees), 0);
-                add(result, eventBelow(evt.Index), evt.Name + " Off", SOLNOTEC.Support.SOLNOTECSun.setSeen(date, latitude, longitude, evt.Degrees), 0);
+                SunElevation elevation = elevations[i];
+                add(result, eventAbove(elevation.Index), elevation.Name + " On", SOLNOTEC.Support.SOLNOTECSun.riseSeen(date, latitude, longitude, elevation.Degrees), 0);
+                add(result, eventBelow(elevation.Index), elevation.Name + " Off", SOLNOTEC.Support.SOLNOTECSun.setSeen(date, latitude, longitude, elevation.Degrees), 0);
             }
             if (windows.Count > 0)
                 calculateWindows(result, date);
