@@ -180,7 +180,7 @@ namespace SOLNOTEC.Support
             // A zero-width input range would divide by zero, so it maps to outLow.
             if (inHigh == inLow)
                 return outLow;
-            return (short)(((float)(value - inLow) / (float)(inHigh - inLow)) * (outHigh - outLow) + outLow);
+            return (short)(((float)(value - inLow) / (inHigh - inLow)) * (outHigh - outLow) + outLow);
         }
         public ushort IncrementCrestron(ushort percentage)
         {

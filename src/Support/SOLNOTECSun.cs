@@ -254,7 +254,7 @@ namespace SOLNOTEC.Support
             // not included.
             return Math.Floor(365.25 * (year + 4716.0)) +
             Math.Floor(30.6001 * (month + 1.0)) +
-            (double)date.Day + b - 1524.5;
+            date.Day + b - 1524.5;
         }
         private static DateTime TimeFromJulian(double jday, double minutes)
         {

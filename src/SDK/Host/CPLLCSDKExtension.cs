@@ -310,7 +310,7 @@ namespace SOLNOTEC.SDK.Host
 
         private void onConsoleMethod(string s)
         {
-            dLogger.Log($"{s}");
+            dLogger.Log(s);
         }
 
         private void onConsolePrint(string s)

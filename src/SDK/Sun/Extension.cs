@@ -332,13 +332,13 @@ namespace SOLNOTEC.SDK.Sun
                     // Elevation degrees from -18 to 90 are accepted, which reaches down into
                     // astronomical twilight.
                     if (elevationValues[0].Length == 0 ||
-                        !getNumber(elevationValues[1], -18, 90, out double elv))
+                        !getNumber(elevationValues[1], -18, 90, out double degrees))
                     {
                         logError(elevation, $"Elevation {i}", "Error establishing elevation");
                         // A bad slot is logged and left out, while the other slots still apply.
                         continue;
                     }
-                    elevations.Add(new SunElevation() { Index = i, Name = elevationValues[0], Degrees = elv });
+                    elevations.Add(new SunElevation() { Index = i, Name = elevationValues[0], Degrees = degrees });
                 }
             }
 
@@ -398,28 +398,28 @@ namespace SOLNOTEC.SDK.Sun
             configuration = key;
         }
 
-        private bool getNumber(string st, double min, double max, bool required, out double i)
+        private bool getNumber(string id, double min, double max, bool required, out double value)
         {
-            onConsole?.Invoke("getNumber:" + st);
-            string s = (nd.getString(st) ?? string.Empty).Trim();
-            i = 0;
+            onConsole?.Invoke("getNumber:" + id);
+            string s = (nd.getString(id) ?? string.Empty).Trim();
+            value = 0;
             // An empty field is valid only when it is optional, and the output is then 0.
             if (s.Length == 0) return !required;
-            return getNumber(s, min, max, out i);
+            return getNumber(s, min, max, out value);
         }
 
-        private static bool getNumber(string s, double min, double max, out double i)
+        private static bool getNumber(string s, double min, double max, out double value)
         {
             // Invariant culture makes "51.5" parse the same on every controller locale; the bounds
             // are inclusive.
-            return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out i) && i >= min && i <= max;
+            return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out value) && value >= min && value <= max;
         }
 
-        private int getNumber(string st)
+        private int getNumber(string id)
         {
-            onConsole?.Invoke("getNumber:" + st);
+            onConsole?.Invoke("getNumber:" + id);
             // The value is clamped to -120 to 120 minutes; for example 200 becomes 120.
-            return (int)Math.Max(-120, Math.Min(120, nd.getLong(st)));
+            return (int)Math.Max(-120, Math.Min(120, nd.getLong(id)));
         }
 
         private void logError(string key, string message)
