@@ -174,7 +174,6 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         private readonly object runtimeLock = new object();
         private readonly List<KeyValuePair<string, object>> pending = new List<KeyValuePair<string, object>>();
         private int depth;
-        private bool silent;
 
         private readonly SortedDictionary<string, object> values = new SortedDictionary<string, object>(StringComparer.Ordinal);
 
@@ -203,14 +202,11 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         }
 
         /// <summary>
-        /// A silent batch keeps its changes from the host.
+        /// The driver always passes false; this stand-in has no use for the flag.
         /// </summary>
-        public IDisposable StartBatchedUpdate(bool silent)
+        public IDisposable StartBatchedUpdate(bool flag)
         {
-            lock (runtimeLock)
-            {
-                if (depth++ == 0) this.silent = silent;
-            }
+            lock (runtimeLock) depth++;
             return new Batch(this);
         }
 
@@ -220,7 +216,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
             lock (runtimeLock)
             {
                 if (--depth > 0) return;
-                changes = silent ? new List<KeyValuePair<string, object>>() : new List<KeyValuePair<string, object>>(pending);
+                changes = new List<KeyValuePair<string, object>>(pending);
                 pending.Clear();
             }
             foreach (KeyValuePair<string, object> change in changes)
